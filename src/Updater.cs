@@ -107,7 +107,8 @@ namespace Reason.rsUtils
           
             // The app exits right after starting the updater, so the updater may replace the
             // application's files.
-            Process.Start(to, registryKey + " force");
+            // The key is quoted, so that its backslashes and spaces reach the updater as they are.
+            Process.Start(to, "\"" + registryKey + "\" force");
             if (System.Windows.Forms.Application.MessageLoop)
             {
                 // WinForms app
