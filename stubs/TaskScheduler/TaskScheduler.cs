@@ -33,7 +33,7 @@ namespace Microsoft.Win32.TaskScheduler
         public Task GetTask(string taskName)
         {
             var path = TaskFolder.pathOf(taskName);
-            return File.Exists(path) ? new Task(taskName, TaskDefinition.read(path)) : null;
+            return File.Exists(path) ? new Task(TaskDefinition.read(path)) : null;
         }
 
         public void Dispose()
@@ -55,7 +55,7 @@ namespace Microsoft.Win32.TaskScheduler
         {
             Directory.CreateDirectory(TaskService.TasksDirectory);
             definition.write(pathOf(path));
-            return new Task(path, definition);
+            return new Task(definition);
         }
 
         public void DeleteTask(string name, bool exceptionOnNotExists)
@@ -71,13 +71,11 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class Task
     {
-        internal Task(string name, TaskDefinition definition)
+        internal Task(TaskDefinition definition)
         {
-            Name = name;
             Definition = definition;
         }
 
-        public string Name { get; }
         public TaskDefinition Definition { get; }
     }
 
