@@ -8,7 +8,7 @@ namespace Reason.rsEngine
     /// </summary>
     internal static class Settings
     {
-        internal const string RegistryKey = @"HKEY_CURRENT_USER\Software\rsEngine";
+        private const string RegistryKey = @"HKEY_CURRENT_USER\Software\rsEngine";
 
         internal static long getSettingInt64(string name)
         {
