@@ -37,21 +37,27 @@ namespace Reason.rsUtils
             }
 
             private static readonly object _RUserIDLock = new object();
+            private static string _RUserID;
 
             /// <summary>
-            /// The install's user id: made once, then kept with Settings.
+            /// The install's user id: made once, then kept with Settings and read from there once
+            /// a process.
             /// </summary>
             private static string getRUserID()
             {
                 lock (_RUserIDLock)
                 {
-                    var id = Settings.getSettingInt64("RUID");
-                    if (id == 0)
+                    if (_RUserID == null)
                     {
-                        id = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0);
-                        Settings.setSetting("RUID", id);
+                        var id = Settings.getSettingInt64("RUID");
+                        if (id == 0)
+                        {
+                            id = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0);
+                            Settings.setSetting("RUID", id);
+                        }
+                        _RUserID = id.ToString("x16");
                     }
-                    return id.ToString("x16");
+                    return _RUserID;
                 }
             }
         }
