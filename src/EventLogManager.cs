@@ -348,9 +348,10 @@ namespace Reason.rsUtils
                 return;
             }
 
+            string logString = null;
             try
             {
-                var logString = eventLog.ToString();
+                logString = eventLog.ToString();
                 // Strings of 10 characters or fewer are dropped here. The string overload drops
                 // only those shorter than 10.
                 if (logString.Length <= 10)
@@ -370,8 +371,12 @@ namespace Reason.rsUtils
             }
             catch (Exception)
             {
-                // If local logging fails we queue it up for a later retry
-                queue_retry_send(new RetryContext(eventLog.ToString(), LogType.SendInstant));
+                // If local logging fails we queue it up for a later retry. An event that could not
+                // be turned into text has nothing to retry and is dropped.
+                if (logString != null)
+                {
+                    queue_retry_send(new RetryContext(logString, LogType.SendInstant));
+                }
             }
         }
 
@@ -416,8 +421,8 @@ namespace Reason.rsUtils
                 sb1.Append("\"Datetime\": \"" + Datetime.toEPOCHTimeTime().ToString() + "\",");
                 sb1.Append("\"RUserID\": \"" + RUserID.Replace("\"", "").Replace("\n", "") + "\",");
                 sb1.Append("\"Product\": \"" + Product.Replace("\"", "").Replace("\n", "") + "\",");
-                // These fields appear only when they are non-empty. A null field throws here,
-                // which the callers treat as a failed send.
+                // These fields appear only when they are non-empty. A null field throws here:
+                // sendEventLog then drops the event, addQueuedEventLog passes the exception on.
                 if (NeedleData.Length > 0)
                 {
                     sb1.Append("\"NeedleData\": \"" + NeedleData.Replace("\"", "").Replace("\n", "") + "\",");

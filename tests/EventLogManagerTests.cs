@@ -112,6 +112,12 @@ namespace Tests
 
             EventLogManager.sendEventLog(new ShortEventLog(), false);
             Assert.Equal(0, Queued("0123456789"));
+
+            // An event with a null optional field can't be written as text: it is dropped, and
+            // the call does not throw.
+            var unwritable = Event("Scan", NewMarker());
+            unwritable.cd = null;
+            EventLogManager.sendEventLog(unwritable, false);
         }
 
         [Fact]
