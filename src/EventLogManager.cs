@@ -349,6 +349,7 @@ namespace Reason.rsUtils
             }
 
             string logString = null;
+            var priority = LogType.SendInstant;
             try
             {
                 logString = eventLog.ToString();
@@ -366,7 +367,7 @@ namespace Reason.rsUtils
 
 
                 //Uploading Async
-                var priority = (eventLog.Eventname.Equals("Uninstall", StringComparison.OrdinalIgnoreCase) ? LogType.SendUninstall : LogType.SendInstant);
+                priority = (eventLog.Eventname.Equals("Uninstall", StringComparison.OrdinalIgnoreCase) ? LogType.SendUninstall : LogType.SendInstant);
                 oLogger.log(priority, logString);
             }
             catch (Exception)
@@ -375,7 +376,7 @@ namespace Reason.rsUtils
                 // be turned into text has nothing to retry and is dropped.
                 if (logString != null)
                 {
-                    queue_retry_send(new RetryContext(logString, LogType.SendInstant));
+                    queue_retry_send(new RetryContext(logString, priority));
                 }
             }
         }
