@@ -32,8 +32,8 @@ namespace Reason.rsUtils
 
                 // The registry key is passed as the updater's argument and the working directory
                 // is the updater's own folder, so relative paths it uses resolve there.
-                ExecAction bup = new ExecAction(updaterExecutableFilePath, registryKey, Path.GetDirectoryName(updaterExecutableFilePath));
-                td.Actions.Add(bup);
+                ExecAction action = new ExecAction(updaterExecutableFilePath, registryKey, Path.GetDirectoryName(updaterExecutableFilePath));
+                td.Actions.Add(action);
 
                 ts.RootFolder.RegisterTaskDefinition(updaterTaskName, td);
             }
