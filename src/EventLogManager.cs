@@ -31,8 +31,8 @@ namespace Reason.rsUtils
         {
             // Random.Next(0, 1000) yields 0 to 999, so about one failure in 1000 is uploaded. A
             // single fixed value passes, so which value it is does not matter.
-            var junk = new Random().Next(0, 1000);
-            if (junk != 777)
+            var draw = new Random().Next(0, 1000);
+            if (draw != 777)
             {
                 return;
             }
