@@ -83,12 +83,12 @@ namespace Reason.rsUtils
                 // Create the logger
                 if (Manager.Product.ToUpper() == "BF")
                 {
-                    var dirLogs = Path.Combine(Manager.CurrentDirectory, Constants.BF_LOGS_DIRECTORY);
-                    return new Logger(Constants.BF_LOGS_SERVER, dirLogs, logger_executable);
+                    var bfLogsDirectory = Path.Combine(Manager.CurrentDirectory, Constants.BF_LOGS_DIRECTORY);
+                    return new Logger(Constants.BF_LOGS_SERVER, bfLogsDirectory, logger_executable);
                 }
 
-                var dirLogs2 = Path.Combine(Manager.CurrentDirectory, Constants.REASON_LOGS_DIRECTORY);
-                return new Logger(Constants.REASON_LOGS_SERVER, dirLogs2, logger_executable);
+                var reasonLogsDirectory = Path.Combine(Manager.CurrentDirectory, Constants.REASON_LOGS_DIRECTORY);
+                return new Logger(Constants.REASON_LOGS_SERVER, reasonLogsDirectory, logger_executable);
             }
             catch (Exception e)
             {
